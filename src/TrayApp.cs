@@ -171,7 +171,7 @@ namespace TelveNex
             {
                 // The single-instance mutex is released first so the elevated copy can take it.
                 Program.ReleaseMutex();
-                var psi = new ProcessStartInfo(Environment.ProcessPath!, "--tray --noinstall")
+                var psi = new ProcessStartInfo(Application.ExecutablePath, "--tray --noinstall")
                 {
                     UseShellExecute = true,
                     Verb = "runas"
