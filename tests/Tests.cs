@@ -108,11 +108,17 @@ namespace TelveNex.Tests
             }
         }
 
-        private ClientWebSocket Join(string path)
+        // 호스트가 연결됨이어도 중계 서버가 hello를 읽기 전이면 거절되니 잠깐 다시 시도
+        private ClientWebSocket Join(string path, int tries = 30)
         {
-            var ws = new ClientWebSocket();
-            ws.ConnectAsync(new Uri("ws://localhost:" + _port + path), default).Wait();
-            return ws;
+            for (int i = 1; ; i++)
+                try
+                {
+                    var ws = new ClientWebSocket();
+                    ws.ConnectAsync(new Uri("ws://localhost:" + _port + path), default).Wait();
+                    return ws;
+                }
+                catch when (i < tries) { Thread.Sleep(100); }
         }
 
         private static string Say(ClientWebSocket ws, string frame)
@@ -135,8 +141,8 @@ namespace TelveNex.Tests
             Start();
             Assert.StartsWith("연결됨", _host.Status);
             var view = "/view?id=" + _cfg.PcId + "&key=";
-            Assert.ThrowsAny<Exception>(() => Join(view + "wrong"));
             var phone = Join(view + _cfg.Key);
+            Assert.ThrowsAny<Exception>(() => Join(view + "wrong", 1));
             Assert.Contains("\"name\"", Hear(phone));
             Assert.Equal("{\"type\":\"answer\"}", Say(phone, "{\"type\":\"offer\"}"));
             Until(() => _host.Viewers == 1);
@@ -146,8 +152,8 @@ namespace TelveNex.Tests
             _cfg.Key = Config.NewKey(); _cfg.Save();
             _host.Reconnect();
             Until(() => _host.Viewers == 0 && _host.Connected);
-            Assert.ThrowsAny<Exception>(() => Join(view + old));
             Join(view + _cfg.Key);
+            Assert.ThrowsAny<Exception>(() => Join(view + old, 1));
         }
 
         [Fact]
