@@ -1,7 +1,5 @@
 using System.Diagnostics;
 using System.Drawing.Drawing2D;
-using System.Runtime.InteropServices;
-using System.Text.Json;
 
 namespace TelveNex
 {
@@ -352,20 +350,20 @@ namespace TelveNex
 
     internal static class AppIcon
     {
-        private static Icon? _i;
+        private static Icon? _icon;
         public static Icon Get()
         {
-            if (_i != null) return _i;
+            if (_icon != null) return _icon;
             try
             {
                 var asm = typeof(AppIcon).Assembly;
                 using var s = asm.GetManifestResourceStream("TelveNex.app.ico");
-                if (s != null) _i = new Icon(s);
+                if (s != null) _icon = new Icon(s);
             }
             catch { }
             // Both the loaded icon and the fallback are cached, so a missing or unreadable
             // resource is only tried once.
-            return _i ??= SystemIcons.Application;
+            return _icon ??= SystemIcons.Application;
         }
     }
 }
